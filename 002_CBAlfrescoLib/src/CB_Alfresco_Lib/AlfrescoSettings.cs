@@ -303,7 +303,7 @@ namespace CB_Alfresco_Lib
         {
         	set
         	{
-        		Authorization = value == new Guid("{CBCD68F3-2586-4DF0-A370-7A9ABCA66485}") ? AuthorizationMode.Ticket : AuthorizationMode.Basic;
+        		Authorization = value == new Guid("{CBCD68F3-2586-4DF0-A370-7A9ABCA66485}") ? AuthorizationMode.Ticket : AuthorizationMode.BasicAuthentication;
         	}
         }
 
