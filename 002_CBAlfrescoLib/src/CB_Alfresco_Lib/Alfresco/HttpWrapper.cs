@@ -88,6 +88,64 @@ namespace CB_Alfresco_Lib.Alfresco {
          using (WebResponse response = request.GetResponse()) { return ((HttpWebResponse)response).StatusCode; }
       }
 
+      /// <summary>
+      /// Posts an atom entry made of head, the file's content as Base64 (none when fileName is
+      /// null) and tail, and returns the reply entry. Chunked transfer sends chunkSize bytes of the
+      /// file a piece, noChunk one body with its Content-Length; timeout is in seconds, 0 keeps the
+      /// default. Errors surface from GetResponse.
+      /// </summary>
+      internal static XmlDocument PostEntry(string command, string head, string fileName, string tail, bool noChunk, int chunkSize, int timeout, string authorization, TlsVersion sslAllowedVersions) {
+         byte[] first = Encoding.UTF8.GetBytes(head);
+         byte[] last = Encoding.UTF8.GetBytes(tail);
+         long length = fileName == null ? 0 : new FileInfo(fileName).Length;
+         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(command);
+         if (!string.IsNullOrEmpty(authorization)) {
+            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(authorization));
+         }
+         request.KeepAlive = false;
+         request.ContentType = "application/atom+xml;type=entry";
+         request.Method = "POST";
+         if (timeout > 0) {
+            request.Timeout = request.ReadWriteTimeout = timeout * 1000;
+         }
+         if (noChunk) {
+            request.ContentLength = first.Length + (length + 2) / 3 * 4 + last.Length;
+         } else {
+            request.SendChunked = true;
+            request.AllowWriteStreamBuffering = false;
+         }
+         ServicePointManager.SecurityProtocol = Security(sslAllowedVersions);
+         using (Stream stream = request.GetRequestStream()) {
+            stream.Write(first, 0, first.Length);
+            if (fileName != null) {
+               chunkSize = Math.Max(chunkSize, 3);
+               byte[] buffer = new byte[chunkSize + 2];
+               int kept = 0, read;
+               using (FileStream file = File.OpenRead(fileName)) {
+                  // Up to two bytes wait for the next piece, so that the Base64 pieces join up.
+                  while ((read = file.Read(buffer, kept, chunkSize)) > 0) {
+                     int whole = (kept + read) / 3 * 3;
+                     // An empty write would end a chunked body early.
+                     if (whole > 0) {
+                        byte[] piece = Encoding.ASCII.GetBytes(Convert.ToBase64String(buffer, 0, whole));
+                        stream.Write(piece, 0, piece.Length);
+                     }
+                     kept = kept + read - whole;
+                     Array.Copy(buffer, whole, buffer, 0, kept);
+                  }
+               }
+               if (kept > 0) {
+                  byte[] rest = Encoding.ASCII.GetBytes(Convert.ToBase64String(buffer, 0, kept));
+                  stream.Write(rest, 0, rest.Length);
+               }
+            }
+            if (last.Length > 0) {
+               stream.Write(last, 0, last.Length);
+            }
+         }
+         return XmlReply(request, sslAllowedVersions);
+      }
+
       private static string Reply(HttpWebRequest request, TlsVersion sslAllowedVersions) {
          ServicePointManager.SecurityProtocol = Security(sslAllowedVersions);
          using (WebResponse response = request.GetResponse()) {

@@ -53,10 +53,16 @@ namespace GALRANIA.Common
 		internal static string Stamp(string imageFileName)
 		{
 			var fileName = TempDirectory.NewShortFileName(Path.GetExtension(imageFileName));
-			using (var image = Image.FromFile(imageFileName))
+			// streams, since the image library sees no MONO_IOMAP path mapping
+			using (var input = File.OpenRead(imageFileName))
+			using (var image = Image.FromStream(input))
 			using (var bitmap = new Bitmap(image.Width, image.Height))
+			using (var output = File.Create(fileName))
 			{
-				bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+				if (0 < image.HorizontalResolution && 0 < image.VerticalResolution)
+				{
+					bitmap.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+				}
 				using (var graphics = Graphics.FromImage(bitmap))
 				using (var font = new Font(FontFamily.GenericSansSerif, Math.Max(8, image.Width / 8), FontStyle.Bold, GraphicsUnit.Pixel))
 				{
@@ -64,7 +70,7 @@ namespace GALRANIA.Common
 					var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
 					graphics.DrawString("DEMO", font, Brushes.Red, new RectangleF(0, 0, image.Width, image.Height), format);
 				}
-				bitmap.Save(fileName, image.RawFormat);
+				bitmap.Save(output, image.RawFormat);
 			}
 			return fileName;
 		}
