@@ -35,6 +35,9 @@ namespace CB_Alfresco.Tests
       var copy = (Settings)Utilities.FromClipboard(new Settings());
       Assert.Equal("http://b/alfresco", copy.Url);
       Assert.Equal(new[] { "P:y" }, copy.Aspects);
+      // text pasted back from a text box with every line ending doubled
+      Utilities.ToClipboard(Utilities.FromClipboard().Replace("\r\n", "\r\n\r\n"));
+      Assert.Equal("http://b/alfresco", ((Settings)Utilities.FromClipboard(new Settings())).Url);
     }
 
     [Fact]
@@ -45,7 +48,7 @@ namespace CB_Alfresco.Tests
         using (var writer = new Serializer(stream))
         {
           writer.Write("x");
-          Assert.Equal(2, stream.Length);
+          Assert.Equal(3, stream.Length);
         }
         stream.Position = 0;
         using (var reader = new Deserializer(stream))

@@ -31,7 +31,7 @@ namespace CB_Alfresco.Tests
       using (var stream = new MemoryStream())
       {
         connector.SerializeSettings(stream);
-        return Encoding.UTF8.GetString(stream.ToArray()).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+        return Encoding.UTF8.GetString(stream.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
       }
     }
 

@@ -6,7 +6,7 @@ namespace GALRANIA.Common
 {
 	/// <summary>
 	/// Writes settings as text, one value a line, flushed to the stream at once; the caller's stream
-	/// stays open on dispose.
+	/// stays open on dispose. Lines end in CR LF on every platform, as FromClipboard expects.
 	/// </summary>
 	public class Serializer : IDisposable
 	{
@@ -14,7 +14,7 @@ namespace GALRANIA.Common
 
 		public Serializer(Stream output)
 		{
-			m_Writer = new StreamWriter(output, new UTF8Encoding(false), 1024, true) { AutoFlush = true };
+			m_Writer = new StreamWriter(output, new UTF8Encoding(false), 1024, true) { AutoFlush = true, NewLine = "\r\n" };
 		}
 
 		public void Write(int value)

@@ -178,11 +178,11 @@ namespace GALRANIA.Common
 						// this is again a hack, it assumes the serializer sends a non-binary stream so we don't need to align the stream on deserialization
 						var header = Serialize(settings, true);
 						var headerPosition = serializedWithoutDoubleCrLf.IndexOf(header, StringComparison.Ordinal);
-						// If this settings type's header is not found, the clipboard holds other
-						// settings, so both passes are skipped.
+						// If this settings type's header is not found in this form, the other form
+						// is tried; when neither holds it, the clipboard holds other settings.
 						if (-1 == headerPosition)
 						{
-							break;
+							continue;
 						}
 						var data = serializedWithoutDoubleCrLf.Substring(headerPosition + header.Length);
 						var binary = Encoding.UTF8.GetBytes(data);

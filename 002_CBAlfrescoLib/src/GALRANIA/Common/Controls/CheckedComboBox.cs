@@ -172,5 +172,15 @@ namespace GALRANIA.Common.Controls
 			// when in fact a close operation was being requested
 			m_LastDropDownClosed = DateTime.Now;
 		}
+
+		protected override void Dispose(bool disposing)
+		{
+			// the pop-up is a window of its own, not a child control, so it goes with the combo box
+			if (disposing)
+			{
+				m_DropDown.Dispose();
+			}
+			base.Dispose(disposing);
+		}
 	}
 }
