@@ -145,8 +145,7 @@ namespace GALRANIA.Common
 					// for.
 					serializer.Write(@"=========================");
 					serializer.Write(ClipboardTitle);
-					var label = settings.Label;
-					serializer.Write(label);
+					serializer.Write(settings.Label);
 					serializer.Write(settings.TypeId);
 					if (!headerOnly)
 					{
@@ -683,8 +682,8 @@ namespace GALRANIA.Common
 			// The scale factor is 10 to the power of decimals (at most 10). Rounding adds 0.5 and
 			// truncates, so negative values round toward zero. In an imperial region 5.08 cm gives
 			// 2.00.
-			var fracition = Convert.ToSingle(@"10000000000".Substring(0, 1 + decimals));
-			return Convert.ToDecimal((int)((fracition * value / metric) + 0.5) / fracition);
+			var fraction = Convert.ToSingle(@"10000000000".Substring(0, 1 + decimals));
+			return Convert.ToDecimal((int)((fraction * value / metric) + 0.5) / fraction);
 		}
 
 		public static float LocalToCm(decimal value) // could be Metric, could be Imperial or other
