@@ -345,7 +345,7 @@ namespace CB_Alfresco_Lib
             m_FileTypeConverter = null;
         }
 
-        public void Setup(string version, List<GALRANIA.Interfaces.ICbExporter> exporters, GALRANIA.Interfaces.ICbJob job, System.Collections.Generic.IDictionary<string, string> releaseData, GALRANIA.Interfaces.ICbApplication licenseData)
+        public void Setup(string version, List<GALRANIA.Interfaces.ICbExporter> exporters, GALRANIA.Interfaces.ICbJob job, IDictionary<string, string> releaseData, GALRANIA.Interfaces.ICbApplication licenseData)
         {
             GALRANIA.Common.ExportConnectorSettings.CreateInstance(Label, licenseData.SerialNumber, GALRANIA.Common.Utilities.LicenseLevel(licenseData));
             GALRANIA.Common.ExportConnectorSettings.Instance.Save(); 
@@ -399,7 +399,7 @@ namespace CB_Alfresco_Lib
 
         private GALRANIA.Interfaces.ICbIndexField[] m_IndexFields;
 
-        public object StartRelease(List<GALRANIA.Interfaces.ICbExporter> exporters, GALRANIA.Interfaces.ICbIndexField[] indexFields, System.Collections.Generic.IDictionary<string, string> releaseData, GALRANIA.Interfaces.ICbApplication licenseData)
+        public object StartRelease(List<GALRANIA.Interfaces.ICbExporter> exporters, GALRANIA.Interfaces.ICbIndexField[] indexFields, IDictionary<string, string> releaseData, GALRANIA.Interfaces.ICbApplication licenseData)
         {
             GALRANIA.Common.ExportConnectorSettings.CreateInstance(Label, licenseData.SerialNumber, GALRANIA.Common.Utilities.LicenseLevel(licenseData));
             m_Activated = GALRANIA.Common.ExportConnectorSettings.Instance.CheckActivated();
@@ -446,7 +446,7 @@ namespace CB_Alfresco_Lib
                 {
                 }
                 if (m_ExportContentType == null)
-                    m_ExportContentType = System.Linq.Enumerable.FirstOrDefault<Alfresco.ContentType>((System.Collections.Generic.IEnumerable<Alfresco.ContentType>)m_Connector.GetContentTypes(), (System.Func<Alfresco.ContentType, bool>)((ct) => { return ContentType == ct.ToString(); }));
+                    m_ExportContentType = m_Connector.GetContentTypes().FirstOrDefault(ct => ContentType == ct.ToString());
                 if(m_ExportContentType == null)
                     throw new Exception(string.Format("Content type '{0}', as defined in the setup dialog box, does not exist.", ContentType));
 
@@ -471,7 +471,7 @@ namespace CB_Alfresco_Lib
                         throw new Exception("Invalid 'Index Fields' mapping. See in the export setup dialog box.");
                     succeeded = m_IndexFields.Any((indexField) => (0 == string.Compare(indexField.Label, kvp.Value)));
                     if (!succeeded)
-                        throw new System.Exception(string.Format("Express index field '{0}', as defined in the export setup dialog box, does not exist.", kvp.Value));
+                        throw new Exception(string.Format("Express index field '{0}', as defined in the export setup dialog box, does not exist.", kvp.Value));
                 }
                 
                 m_ExportAspects = aspectsFound.ToArray();
@@ -529,7 +529,7 @@ namespace CB_Alfresco_Lib
             string documentName;
             try
             {
-                m_IndexFieldValues = new System.Collections.Generic.List<string>();
+                m_IndexFieldValues = new List<string>();
                 for (int indexField = 0; indexField < stampedDoc.IndexDataCount; ++indexField)
                 {
                     string indexFieldValue = stampedDoc.GetIndexDataValue(indexField);
@@ -545,7 +545,7 @@ namespace CB_Alfresco_Lib
             }
 
             // get index fields and values mapping
-            System.Collections.Generic.Dictionary<string, string> indexFields = new System.Collections.Generic.Dictionary<string, string>();
+            Dictionary<string, string> indexFields = new Dictionary<string, string>();
             foreach (var kvp in IndexFieldMapping.Where(x => !string.IsNullOrEmpty(x.Value)))
             {
                 string value = stampedDoc.GetIndexDataValue(kvp.Value);
