@@ -25,10 +25,7 @@ namespace GALRANIA.Interfaces
         // lost.
         var page = m_Page as IPageEx;
         if (page == null)
-        {
-          IDictionary<String, String> result = new Dictionary<String, String>();
-          return result;
-        }
+          return new Dictionary<String, String>();
         else
           return page.Properties;
       }
